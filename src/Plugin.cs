@@ -93,7 +93,7 @@ namespace VikingHomage
             VikingHubRegistry.UnregisterTab(HomageHubTab.TabId);
             _homageHubTab?.Dispose();
             _homageHubTab = null;
-            _harmony?.UnpatchSelf();
+            _harmony?.UnpatchAll(ModGuid);
             _harmony = null;
         }
 

@@ -6,7 +6,6 @@ using System.IO;
 using System.Reflection;
 using Jotunn.Entities;
 using Jotunn.Managers;
-using Jotunn.Utils;
 using VikingHomage.Config;
 
 namespace VikingHomage.Core;

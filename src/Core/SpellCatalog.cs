@@ -1,7 +1,5 @@
-using Jotunn.Configs;
 using Jotunn.Entities;
 using Jotunn.Managers;
-using Jotunn.Utils;
 using System;
 using System.Collections;
 using System.Collections.Generic;

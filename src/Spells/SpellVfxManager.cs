@@ -3,7 +3,6 @@ using HarmonyLib;
 using UnityEngine;
 using UnityEngine.PostProcessing;
 using UnityEngine.Rendering;
-using VikingLib;
 using VikingLib.UI.Hub;
 
 namespace VikingHomage.Spells
@@ -449,12 +448,12 @@ namespace VikingHomage.Spells
             _shroudPostProc = null;
         }
 
-        public static void PlayChainLightningSegment(Vector3 from, Vector3 to, bool playSfx)
+        public static void PlayChainLightningSegment(Vector3 from, Vector3 to, bool isPrimary = false)
         {
             if (from == Vector3.zero || to == Vector3.zero) return;
             SpawnLightningBolt(from, to, 0.6f);
             SpawnParticleBurst(to, 16, new Color(0.45f, 0.85f, 1f, 0.95f), 0.24f, 0.42f, 2.5f, 6f, 0.2f, 0.15f, additive: true);
-            if (playSfx && !SpawnPrefabSafe("sfx_lightning", to, Quaternion.identity, 1f)) VikingHubTheme.PlaySfx("sfx_eikthyr_hit");
+            if (isPrimary && !SpawnPrefabSafe("sfx_lightning", to, Quaternion.identity, 1f)) VikingHubTheme.PlaySfx("sfx_eikthyr_hit");
         }
 
         public static void PlayErosion(Vector3 center, float radius)

@@ -4,8 +4,6 @@ using System.Linq;
 using System.Reflection;
 using BepInEx.Configuration;
 using UnityEngine;
-using UnityEngine.Rendering.PostProcessing;
-using VikingLib.Utils;
 using UnityEngine.UI;
 using UnityEngine.EventSystems;
 using Jotunn.Managers;
