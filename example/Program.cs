@@ -14,7 +14,7 @@ namespace VikingHomage.Example
             while ((line = System.Console.In.ReadLine()) != null)
             {
                 System.Console.WriteLine("> " + line);
-                world.Run(line);
+                world.Step(line);
                 Flush();
             }
         }

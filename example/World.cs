@@ -2,8 +2,10 @@
 // and the player's hands (one line of input, one frame).
 using System;
 using System.Collections.Generic;
+using System.ComponentModel;
 using System.Globalization;
 using System.Linq;
+using BepInEx.Configuration;
 using UnityEngine;
 using UnityEngine.UI;
 using Valheim.UI;
@@ -62,6 +64,8 @@ namespace VikingHomage.Example
             new GameObject("Hud").AddComponent<Hud>();
             new GameObject("InventoryGui", typeof(RectTransform)).AddComponent<InventoryGui>();
             new GameObject("GameCamera").AddComponent<GameCamera>();
+            new GameObject("Game").AddComponent<Game>();
+            new GameObject("Tutorial").AddComponent<Tutorial>();
 
             world.Player = new GameObject("Player", typeof(ZNetView)).AddComponent<Player>();
             world.Player.transform.position = new Vector3(10f, 0f, 10f);
@@ -70,11 +74,13 @@ namespace VikingHomage.Example
 
             // BepInEx makes a GameObject and adds the plug-in component; Awake runs at once.
             world.Plugin = new GameObject("BepInEx_Manager").AddComponent<Plugin>();
+            // Entering the world, the game's ObjectDB copies the one loaded before the plug-ins.
+            db.CopyOtherDB(db);
             return world;
         }
 
         /// <summary>Runs one line of input and one frame.</summary>
-        public void Run(string line)
+        public void Step(string line)
         {
             string[] words = line.Split(' ', StringSplitOptions.RemoveEmptyEntries);
             if (words.Length == 0)
@@ -110,6 +116,11 @@ namespace VikingHomage.Example
                 case "hub":
                     VikingHubRegistry.Open(HomageHubTab.TabId);
                     break;
+                case "config":
+                    ConfigEntryBase entry = Plugin.Config.Entries.First(e => string.Equals(e.Definition.Key, words[1], StringComparison.OrdinalIgnoreCase));
+                    entry.BoxedValue = TypeDescriptor.GetConverter(entry.BoxedValue.GetType()).ConvertFromInvariantString(words[2]);
+                    Host.Print($"{entry.Definition} = {entry.BoxedValue}");
+                    break;
                 case "wait":
                     for (float left = Number(words, 1, 0f); left > 0f; left -= 10f)
                         Host.RunFrame(Mathf.Min(10f, left));
@@ -128,7 +139,7 @@ namespace VikingHomage.Example
 
         private void Click(string[] words)
         {
-            if (VikingHubRegistry.IsOpen && VikingHubRegistry.Click(words[1])) return;
+            if (VikingHubRegistry.IsOpen && VikingHubRegistry.Click(string.Join(" ", words, 1, words.Length - 1))) return;
             GameObject target = (VikingHubRegistry.IsOpen ? VikingHubRegistry.FindRendered(words[1]) : null) ?? GameObject.Find(words[1]);
             if (target == null)
             {

@@ -51,6 +51,10 @@ namespace VikingLib.UI.Hub
                 return;
             }
             int index = Tabs.FindIndex(t => t.Id == tab.Id);
+            if (index >= 0 && Tabs[index] == tab)
+            {
+                return;
+            }
             if (index >= 0)
             {
                 if (_active == Tabs[index])
@@ -103,7 +107,7 @@ namespace VikingLib.UI.Hub
             }
             if (_hubRoot == null)
             {
-                _hubRoot = new GameObject("VikingHub", typeof(RectTransform));
+                _hubRoot = new GameObject("VikingHub", typeof(RectTransform), typeof(HubBackKey));
                 UnityEngine.Object.DontDestroyOnLoad(_hubRoot);
             }
             _hubRoot.SetActive(true);
@@ -131,6 +135,18 @@ namespace VikingLib.UI.Hub
                 _hubRoot.SetActive(false);
             }
             tab.OnHide();
+        }
+
+        // Escape asks the open tab to go back first and closes the hub when the tab does not handle it.
+        private sealed class HubBackKey : MonoBehaviour
+        {
+            private void Update()
+            {
+                if (_active != null && Input.GetKeyDown(KeyCode.Escape) && !_active.HandleBack())
+                {
+                    Close();
+                }
+            }
         }
 
         // Host control: presses a chip (by id or label) or a button (by label or id) of the open view.
@@ -177,6 +193,17 @@ namespace VikingLib.UI.Hub
                 return lines;
             }
             lines.Add($"Hub: {CurrentView?.ViewTitle ?? _active.DisplayName}");
+            HubPortalSummary portal = _active.GetPortalSummary();
+            if (portal != null)
+            {
+                var pips = new List<string>();
+                foreach (HubPortalPip pip in portal.Pips ?? new List<HubPortalPip>())
+                {
+                    pips.Add(pip.Label + (pip.Active ? "*" : "") + (pip.Tone != null ? $"({pip.Tone})" : ""));
+                }
+                lines.Add($"  Portal: {portal.Headline}" + (portal.Badge != null ? $" [{portal.Badge}]" : "")
+                    + (pips.Count > 0 ? "  " + string.Join(" ", pips) : ""));
+            }
             if (CurrentView?.Root != null)
             {
                 DescribeNode(CurrentView.Root, 1, lines);

@@ -21,7 +21,7 @@ namespace VikingHomage.Tests
         {
             Host.Output.Clear();
             foreach (string line in lines)
-                world.Run(line);
+                world.Step(line);
             return string.Join("\n", Host.Output);
         }
     }
