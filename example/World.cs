@@ -160,6 +160,8 @@ namespace VikingHomage.Example
         {
             Host.Print($"Player at {Player.transform.position}, health {Player.GetHealth():F0}/{Player.GetMaxHealth():F0}" +
                        (Player.InEmote() ? $", emote {Player.GetEmote()}" : string.Empty));
+            if (GameCamera.InFreeFly())
+                Host.Print($"Camera flying at {GameCamera.instance.transform.position}");
             var effects = Player.GetSEMan().GetStatusEffects();
             Host.Print("Status effects: " + (effects.Count == 0 ? "none" : string.Join(", ", effects.Select(se =>
                 se.m_ttl > 0f ? $"{se.m_name} ({se.GetRemaningTime():F0}s)" : se.m_name))));

@@ -180,6 +180,11 @@ public partial class InventoryGui : MonoBehaviour
 
     public static bool IsVisible() => instance != null && instance.m_visible;
 
+    private void Update()
+    {
+        if (m_visible && (Input.GetKeyDown(KeyCode.Escape) || Input.GetKeyDown(KeyCode.Tab))) Hide();
+    }
+
     public void Show(Container container)
     {
         m_currentContainer = container;
