@@ -7,19 +7,14 @@ namespace UnityEngine.EventSystems
     public interface IPointerDownHandler : IEventSystemHandler { void OnPointerDown(PointerEventData eventData); }
     public interface IPointerUpHandler : IEventSystemHandler { void OnPointerUp(PointerEventData eventData); }
     public interface IPointerExitHandler : IEventSystemHandler { void OnPointerExit(PointerEventData eventData); }
-    public interface IPointerEnterHandler : IEventSystemHandler { void OnPointerEnter(PointerEventData eventData); }
-    public interface IPointerClickHandler : IEventSystemHandler { void OnPointerClick(PointerEventData eventData); }
 
     public partial class EventSystem : MonoBehaviour
     {
-        public static EventSystem current;
     }
 
     public partial class BaseEventData
     {
         public BaseEventData(EventSystem eventSystem) { }
-        public bool used { get; private set; }
-        public void Use() => used = true;
     }
 
     public partial class PointerEventData : BaseEventData
@@ -28,12 +23,8 @@ namespace UnityEngine.EventSystems
         public PointerEventData(EventSystem eventSystem) : base(eventSystem) { }
         public InputButton button;
         public Vector2 position;
-        public Vector2 delta;
-        public int clickCount = 1;
         public GameObject pointerPress;
-        public GameObject pointerEnter;
         public Camera pressEventCamera;
-        public Camera enterEventCamera;
     }
 }
 
@@ -46,11 +37,6 @@ namespace UnityEngine
         {
             localPoint = rect.InverseTransformPoint(new Vector3(screenPoint.x, screenPoint.y, rect.position.z));
             return true;
-        }
-        public static bool RectangleContainsScreenPoint(RectTransform rect, Vector2 screenPoint, Camera cam = null)
-        {
-            ScreenPointToLocalPointInRectangle(rect, screenPoint, cam, out var p);
-            return rect.rect.Contains(p);
         }
         public static Vector2 LocalToScreen(RectTransform rect, Vector2 localPoint) => rect.TransformPoint(localPoint);
     }

@@ -86,7 +86,6 @@ namespace UnityEngine
             SetMouseButton(0, false);
             return SendPointer<IPointerUpHandler>(target, Vector2.zero, (h, e) => h.OnPointerUp(e));
         }
-        public static bool PointerExit(GameObject target) => SendPointer<IPointerExitHandler>(target, Vector2.zero, (h, e) => h.OnPointerExit(e));
 
         static bool SendPointer<T>(GameObject target, Vector2 localPoint, Action<T, PointerEventData> send)
         {
@@ -133,48 +132,24 @@ namespace UnityEngine
     public static partial class Time
     {
         public static float time, deltaTime, unscaledTime, unscaledDeltaTime, realtimeSinceStartup;
-        public static float timeScale = 1f, fixedDeltaTime = 0.02f;
+        public static float timeScale = 1f;
         public static int frameCount;
-        public static float fixedTime => time;
-        public static double timeAsDouble => time;
     }
 
     public static partial class Input
     {
         internal static readonly HashSet<KeyCode> keysDown = new HashSet<KeyCode>(), keysHeld = new HashSet<KeyCode>();
         internal static readonly bool[] mouseHeld = new bool[7], mouseDown = new bool[7], mouseUp = new bool[7];
-        public static Vector3 mousePosition;
-        public static Vector2 mouseScrollDelta;
         public static bool GetKeyDown(KeyCode key) => keysDown.Contains(key);
         public static bool GetKey(KeyCode key) => keysHeld.Contains(key);
-        public static bool GetKeyUp(KeyCode key) => false;
         public static bool GetMouseButton(int button) => mouseHeld[button];
         public static bool GetMouseButtonDown(int button) => mouseDown[button];
-        public static bool GetMouseButtonUp(int button) => mouseUp[button];
-        public static bool anyKeyDown => keysDown.Count > 0 || Array.IndexOf(mouseDown, true) >= 0;
-        public static float GetAxis(string axisName) => 0f;
-    }
-
-    public static partial class Debug
-    {
-        public static void Log(object message) => Host.Log.Add("[Log] " + message);
-        public static void LogWarning(object message) => Host.Log.Add("[Warning] " + message);
-        public static void LogError(object message) => Host.Log.Add("[Error] " + message);
-        public static void LogException(Exception exception) => Host.Report(exception);
-        public static void DrawLine(Vector3 start, Vector3 end, Color color = default, float duration = 0f) { }
     }
 
     public static partial class Random
     {
         static System.Random rng = new System.Random(12345);
-        public static void InitState(int seed) => rng = new System.Random(seed);
         public static float Range(float minInclusive, float maxInclusive) => minInclusive + (float)rng.NextDouble() * (maxInclusive - minInclusive);
-        public static int Range(int minInclusive, int maxExclusive) => maxExclusive <= minInclusive ? minInclusive : rng.Next(minInclusive, maxExclusive);
-        public static float value => (float)rng.NextDouble();
-        public static Vector3 insideUnitSphere { get { Vector3 v; do v = new Vector3(value * 2 - 1, value * 2 - 1, value * 2 - 1); while (v.sqrMagnitude > 1f); return v; } }
-        public static Vector3 onUnitSphere => insideUnitSphere.normalized;
-        public static Vector2 insideUnitCircle { get { Vector2 v; do v = new Vector2(value * 2 - 1, value * 2 - 1); while (v.sqrMagnitude > 1f); return v; } }
-        public static Quaternion rotation => Quaternion.Euler(value * 360f, value * 360f, value * 360f);
     }
 
     public enum KeyCode

@@ -18,7 +18,6 @@ namespace UnityEngine
         public HideFlags hideFlags;
 
         public virtual string name { get => _name; set => _name = value; }
-        public int GetInstanceID() => instanceId;
         public override string ToString() => name + " (" + GetType().Name + ")";
         public override bool Equals(object other) => other is Object o ? this == o : other == null && destroyed;
         public override int GetHashCode() => instanceId;
@@ -59,7 +58,6 @@ namespace UnityEngine
         public static void DontDestroyOnLoad(Object target) { }
 
         public static T[] FindObjectsOfType<T>() where T : Object => FindObjectsByType<T>();
-        public static T FindObjectOfType<T>() where T : Object { var a = FindObjectsByType<T>(); return a.Length > 0 ? a[0] : null; }
         static T[] FindObjectsByType<T>() where T : Object
         {
             var list = new List<T>();
@@ -78,13 +76,6 @@ namespace UnityEngine
         public static T Instantiate<T>(T original, Vector3 position, Quaternion rotation) where T : Object
         {
             var clone = (T)CloneObject(original, null, false);
-            var tr = (clone as GameObject)?.transform ?? (clone as Component)?.transform;
-            if (tr != null) { tr.position = position; tr.rotation = rotation; }
-            return clone;
-        }
-        public static T Instantiate<T>(T original, Vector3 position, Quaternion rotation, Transform parent) where T : Object
-        {
-            var clone = (T)CloneObject(original, parent, false);
             var tr = (clone as GameObject)?.transform ?? (clone as Component)?.transform;
             if (tr != null) { tr.position = position; tr.rotation = rotation; }
             return clone;

@@ -20,7 +20,6 @@ namespace UnityEngine
             public MinMaxCurve(float multiplier, AnimationCurve curve) { mode = ParticleSystemCurveMode.Curve; constantMin = constantMax = 0f; curveMultiplier = multiplier; this.curve = curve; }
             public float constant { get => constantMax; set => constantMin = constantMax = value; }
             public static implicit operator MinMaxCurve(float constant) => new MinMaxCurve(constant);
-            public float Evaluate(float time, float lerp = 1f) => mode == ParticleSystemCurveMode.Curve ? curve.Evaluate(time) * curveMultiplier : Mathf.Lerp(constantMin, constantMax, lerp);
             internal float Multiplier => mode == ParticleSystemCurveMode.Curve ? curveMultiplier : constantMax;
             internal MinMaxCurve WithMultiplier(float value)
             {
@@ -61,10 +60,6 @@ namespace UnityEngine
         }
 
         public int particleCount { get; private set; }
-        public bool isPlaying => _playing;
-        public void Play() => _playing = true;
-        public void Stop() => _playing = false;
-        public void Clear() => particleCount = 0;
         public void Emit(int count) => particleCount = Mathf.Min(maxParticles, particleCount + count);
 
         public MainModule main => new MainModule(this);

@@ -10,7 +10,6 @@ namespace UnityEngine
         public bool enabled = true;
         public bool isTrigger;
         public virtual Bounds bounds => new Bounds(transform.position, Vector3.zero);
-        public Rigidbody attachedRigidbody => GetComponentInParent<Rigidbody>();
     }
 
     public partial class BoxCollider : Collider
@@ -35,23 +34,17 @@ namespace UnityEngine
         public bool isKinematic;
         public Vector3 linearVelocity;
         public Vector3 position { get => transform.position; set => transform.position = value; }
-        public Quaternion rotation { get => transform.rotation; set => transform.rotation = value; }
     }
 
     public partial struct RaycastHit
     {
-        public Vector3 point, normal;
+        public Vector3 normal;
         public float distance;
-        public Collider collider;
-        public Transform transform => collider != null ? collider.transform : null;
     }
 
     public partial struct LayerMask
     {
         static readonly List<string> names = new List<string> { "Default", "TransparentFX", "Ignore Raycast", "", "Water", "UI", "", "" };
-        public int value;
-        public static implicit operator int(LayerMask m) => m.value;
-        public static implicit operator LayerMask(int v) => new LayerMask { value = v };
         // Layer names beyond the built-in ones get the next free layer the first time they are named.
         public static int NameToLayer(string layerName)
         {
@@ -61,7 +54,6 @@ namespace UnityEngine
             names.Add(layerName);
             return names.Count - 1;
         }
-        public static string LayerToName(int layer) => layer >= 0 && layer < names.Count ? names[layer] : "";
         public static int GetMask(params string[] layerNames)
         {
             int mask = 0;

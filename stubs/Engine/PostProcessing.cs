@@ -20,7 +20,7 @@ namespace UnityEngine.PostProcessing
 
     public partial class ColorGradingModel : PostProcessingModel
     {
-        public struct BasicSettings { public float temperature, tint, hueShift, saturation, contrast, postExposure; }
+        public struct BasicSettings { public float temperature, tint, hueShift, saturation, contrast; }
         public struct Settings { public BasicSettings basic; }
         public Settings settings = new Settings { basic = new BasicSettings { saturation = 1f, contrast = 1f } };
     }

@@ -5,12 +5,10 @@ namespace UnityEngine
 {
     public partial class Font : Object
     {
-        public Font() { }
         public Font(string name) { this.name = name; }
     }
 
     public enum TextAnchor { UpperLeft, UpperCenter, UpperRight, MiddleLeft, MiddleCenter, MiddleRight, LowerLeft, LowerCenter, LowerRight }
-    public enum FontStyle { Normal, Bold, Italic, BoldAndItalic }
 }
 
 namespace UnityEngine.EventSystems
@@ -24,7 +22,6 @@ namespace UnityEngine.UI
     {
         public Color color = Color.white;
         public bool raycastTarget = true;
-        public Material material;
         public RectTransform rectTransform => transform as RectTransform;
     }
 
@@ -32,11 +29,8 @@ namespace UnityEngine.UI
 
     public partial class Image : MaskableGraphic
     {
-        public enum Type { Simple, Sliced, Tiled, Filled }
         public Sprite sprite;
         public bool preserveAspect;
-        public Type type;
-        public float fillAmount = 1f;
     }
 
     public partial class Text : MaskableGraphic
@@ -44,9 +38,7 @@ namespace UnityEngine.UI
         public string text = "";
         public Font font;
         public int fontSize = 14;
-        public FontStyle fontStyle;
         public TextAnchor alignment;
-        public bool supportRichText = true;
     }
 
     public partial class BaseMeshEffect : UIBehaviour { }

@@ -44,7 +44,6 @@ namespace BepInEx
 
     public static partial class Paths
     {
-        public static string BepInExRootPath { get; set; } = Path.Combine(AppContext.BaseDirectory, "BepInEx");
         public static string PluginPath { get; set; } = Path.Combine(AppContext.BaseDirectory, "BepInEx", "plugins");
         public static string ConfigPath { get; set; } = Path.Combine(AppContext.BaseDirectory, "BepInEx", "config");
     }
@@ -80,8 +79,6 @@ namespace BepInEx.Logging
 
         public void LogInfo(object data) => Write("Info   ", data);
         public void LogWarning(object data) => Write("Warning", data);
-        public void LogError(object data) => Write("Error  ", data);
-        public void LogDebug(object data) => Write("Debug  ", data);
 
         private void Write(string level, object data)
         {
@@ -193,12 +190,6 @@ namespace BepInEx.Configuration
             var entry = new ConfigEntry<T>(this, new ConfigDefinition(section, key), defaultValue, description);
             _entries[(section, key)] = entry;
             return entry;
-        }
-
-        public bool TryGetEntry<T>(string section, string key, out ConfigEntry<T> entry)
-        {
-            entry = _entries.TryGetValue((section, key), out ConfigEntryBase found) ? found as ConfigEntry<T> : null;
-            return entry != null;
         }
 
         internal void OnSettingChanged(ConfigEntryBase entry)

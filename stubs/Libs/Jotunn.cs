@@ -93,8 +93,6 @@ namespace Jotunn.Managers
 
         public static CommandManager Instance => _instance ??= new CommandManager();
 
-        public IEnumerable<ConsoleCommand> CustomCommands => _commands.Values;
-
         public void AddConsoleCommand(ConsoleCommand cmd)
         {
             if (cmd == null || _commands.ContainsKey(cmd.Name))

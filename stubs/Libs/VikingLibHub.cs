@@ -36,8 +36,6 @@ namespace VikingLib.UI.Hub
 
         public static bool IsOpen => _active != null;
 
-        public static string ActiveTabId => _active?.Id;
-
         // Host view: the view the open tab built last, and the object its custom nodes render under.
         public static HubView CurrentView { get; private set; }
         public static GameObject ContentRoot { get; private set; }

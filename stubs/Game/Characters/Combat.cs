@@ -35,17 +35,8 @@ public partial class HitData
         public float m_poison;
         public float m_spirit;
 
-        public float GetTotalPhysicalDamage() => m_blunt + m_slash + m_pierce;
-        public float GetTotalElementalDamage() => m_fire + m_frost + m_lightning;
         public float GetTotalDamage() =>
             m_damage + m_blunt + m_slash + m_pierce + m_chop + m_pickaxe + m_fire + m_frost + m_lightning + m_poison + m_spirit;
-
-        public void Modify(float multiplier)
-        {
-            m_damage *= multiplier; m_blunt *= multiplier; m_slash *= multiplier; m_pierce *= multiplier;
-            m_chop *= multiplier; m_pickaxe *= multiplier; m_fire *= multiplier; m_frost *= multiplier;
-            m_lightning *= multiplier; m_poison *= multiplier; m_spirit *= multiplier;
-        }
     }
 
     public DamageTypes m_damage;
@@ -316,8 +307,6 @@ public partial class Projectile : MonoBehaviour
         m_ammo = ammo;
         if (velocity.sqrMagnitude > 0.0001f) transform.rotation = Quaternion.LookRotation(velocity.normalized);
     }
-
-    public Vector3 GetVelocity() => m_vel;
 
     // Flies along its velocity, hitting colliders, the ground or the water on the way; gone when its time runs out.
     private void Update()

@@ -24,7 +24,6 @@ public partial class EffectList
 
 public partial class CraftingStation : MonoBehaviour
 {
-    public string m_name = "";
     public EffectList m_repairItemDoneEffects = new EffectList();
 }
 

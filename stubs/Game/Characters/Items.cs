@@ -68,7 +68,6 @@ public partial class ItemDrop : MonoBehaviour
         public class SharedData
         {
             public string m_name = "";
-            public string m_description = "";
             public ItemType m_itemType = ItemType.Material;
             public Skills.SkillType m_skillType;
             public bool m_useDurability;
@@ -216,8 +215,6 @@ public partial class Inventory
     public List<ItemDrop.ItemData> GetAllItems() => m_inventory;
 
     public bool IsTeleportable() => m_inventory.TrueForAll(item => item.m_shared.m_teleportable);
-
-    public string GetName() => m_name;
 
     private void Changed() => m_onChanged?.Invoke();
 }

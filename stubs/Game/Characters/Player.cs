@@ -65,7 +65,6 @@ public partial class Player : Humanoid
 
     public bool HaveUniqueKey(string name) => m_uniques.Contains(name);
     public void AddUniqueKey(string name) => m_uniques.Add(name);
-    public void RemoveUniqueKey(string name) => m_uniques.Remove(name);
 
     public List<string> GetTrophies() => new List<string>(m_trophies);
 
@@ -84,7 +83,6 @@ public partial class Player : Humanoid
     }
 
     public GameObject GetHoverObject() => m_hovering;
-    public Character GetHoverCreature() => m_hoveringCreature;
 
     // The object the player looks at, within reach.
     [MethodImpl(MethodImplOptions.NoInlining)]
@@ -205,7 +203,6 @@ public partial class Player : Humanoid
     }
 
     public string GetGuardianPowerName() => m_guardianPower;
-    public void SetGuardianPower(string name) => m_guardianPower = name ?? "";
     public Ship GetControlledShip() => m_controlledShip;
     public bool InPlaceMode() => m_placeMode;
 
@@ -239,7 +236,6 @@ public partial class Player : Humanoid
         FindHoverObject(out m_hovering, out m_hoveringCreature);
     }
 
-    public void SetUnderRoof(bool underRoof) => m_underRoof = underRoof;
     public void SetControlledShip(Ship ship) => m_controlledShip = ship;
     public void SetPlaceMode(bool placeMode) => m_placeMode = placeMode;
 }
@@ -276,8 +272,6 @@ public partial class PlayerProfile
         m_customSpawnPoint = point;
         m_haveCustomSpawnPoint = true;
     }
-
-    public void ClearCustomSpawnPoint() => m_haveCustomSpawnPoint = false;
 }
 
 public partial class Tutorial : MonoBehaviour

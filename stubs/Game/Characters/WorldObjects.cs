@@ -61,8 +61,6 @@ public partial class Destructible : MonoBehaviour, IDestructible
     public int m_minToolTier;
     private float m_damageTaken;
 
-    public float GetHealth() => Mathf.Max(0f, m_health - m_damageTaken);
-
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void Damage(HitData hit)
     {
@@ -75,8 +73,6 @@ public partial class TreeBase : MonoBehaviour, IDestructible
     public float m_health = 100f;
     public int m_minToolTier;
     private float m_damageTaken;
-
-    public float GetHealth() => Mathf.Max(0f, m_health - m_damageTaken);
 
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void Damage(HitData hit)
@@ -91,8 +87,6 @@ public partial class TreeLog : MonoBehaviour, IDestructible
     public int m_minToolTier;
     private float m_damageTaken;
 
-    public float GetHealth() => Mathf.Max(0f, m_health - m_damageTaken);
-
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void Damage(HitData hit)
     {
@@ -104,8 +98,6 @@ public partial class WearNTear : MonoBehaviour, IDestructible
 {
     public float m_health = 100f;
     private float m_damageTaken;
-
-    public float GetHealth() => Mathf.Max(0f, m_health - m_damageTaken);
 
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void Damage(HitData hit)
@@ -156,7 +148,6 @@ public partial class Smelter : MonoBehaviour
 
     private static double NetTime() => ZNet.instance != null ? ZNet.instance.GetTimeSeconds() : Time.time;
 
-    public int GetQueueSize() => m_queuedOre;
     public int GetProcessedCount() => m_processed;
 
     // Host control: returns how many were taken.
@@ -191,7 +182,6 @@ public partial class SlowUpdate : MonoBehaviour
 // A planted crop: the ZDO keeps its plant time; it is grown once its grow time has passed.
 public partial class Plant : SlowUpdate
 {
-    public string m_name = "Plant";
     public float m_growTime = 4000f;
 
     private ZNetView m_nview;

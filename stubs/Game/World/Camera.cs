@@ -66,11 +66,6 @@ public partial class GameCamera : MonoBehaviour
         if (player != null) m_listner.position = player.transform.position + Vector3.up * 1.5f;
         else m_listner.localPosition = Vector3.zero;
     }
-
-    // Host reads.
-    public Camera GetCamera() => m_camera;
-
-    public Transform GetListener() => m_listner;
 }
 
 public partial class ZInput
@@ -104,8 +99,6 @@ public partial class ZInput
     public static float GetJoyRightStickY() => s_rightStick.y;
 
     // Host controls: these hold until set again.
-    public static void SetMouseDelta(Vector2 delta) => s_mouseDelta = delta;
-
     public static void SetJoySticks(Vector2 left, Vector2 right)
     {
         s_leftStick = left;

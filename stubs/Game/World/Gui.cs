@@ -131,9 +131,6 @@ public partial class TextViewer : MonoBehaviour
     }
 
     public bool IsVisible() => m_visible;
-
-    // Host control.
-    public void SetVisible(bool visible) => m_visible = visible;
 }
 
 public partial class Container : MonoBehaviour

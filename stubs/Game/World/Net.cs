@@ -87,8 +87,6 @@ public partial class ZDO
 
     public void Set(int hash, long value) => m_longs[hash] = value;
 
-    public long GetOwner() => m_owner;
-
     public void SetOwner(long uid) => m_owner = uid;
 
     public bool IsOwner() => m_owner == LocalPeer;

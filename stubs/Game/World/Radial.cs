@@ -151,14 +151,6 @@ namespace Valheim.UI
             if (element.CloseOnInteract != null && element.CloseOnInteract()) Close();
             return true;
         }
-
-        // Host control: go back to the wheel this one was opened from (closes when there is none).
-        public void Back()
-        {
-            if (!Active) return;
-            if (m_backConfig != null) Open(m_backConfig, null);
-            else Close();
-        }
     }
 
     // The stock info panel under the wheel: a background, an icon and the selected element's title.
