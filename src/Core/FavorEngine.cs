@@ -421,8 +421,9 @@ public static class FavorEngine
     private static void WriteState(Player player, DeityId deity, bool awakened, float favor, double worldTimeSec)
     {
         player.m_customData[AwakenedKey(deity)] = awakened ? "1" : "0";
-        // Favor is stored to 3 decimals and the timestamp to 2, both in the invariant culture.
-        player.m_customData[FavorKey(deity)] = favor.ToString("F3", CultureInfo.InvariantCulture);
+        // Favor is stored in full (round-trip) precision, so decay does not depend on how often it is
+        // read, and the timestamp to 2 decimals, both in the invariant culture.
+        player.m_customData[FavorKey(deity)] = favor.ToString("R", CultureInfo.InvariantCulture);
         player.m_customData[LastUpdateKey(deity)] = worldTimeSec.ToString("F2", CultureInfo.InvariantCulture);
     }
 }

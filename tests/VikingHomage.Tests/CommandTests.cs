@@ -1,3 +1,4 @@
+using UnityEngine;
 using VikingHomage.Config;
 using VikingHomage.Core;
 using Xunit;
@@ -59,21 +60,25 @@ namespace VikingHomage.Tests
         public void FavorDecaysWithWorldTimeInGameDays()
         {
             var world = TestWorld.Fresh();
-            world.Run("give TrophyEikthyr", "homage_set thor 40", "homage_set tyr 40", "homage_reset tyr");
+            world.Run("give TrophyEikthyr", "homage_set odin 20", "homage_set thor 40", "homage_set tyr 40", "homage_reset tyr");
             world.Player.m_customData["VikingHomage_Favor_Tyr"] = "20.000";
 
-            Assert.EndsWith("[VikingHomage] Thor favor is now 38.1 / 50 (Disfavored: False).",
-                world.Run($"wait {2 * EnvMan.instance.m_dayLengthSec}", "homage_spend thor 0"));
+            // The blessings read favor every frame; decay must not depend on how often it is read.
+            for (int frame = 0; frame < EnvMan.instance.m_dayLengthSec / 1.5f; frame++)
+                Host.RunFrame(1.5f);
+            Assert.Equal("[VikingHomage] Odin favor is now 19.5 / 50 (Disfavored: True).\n[VikingHomage] Thor favor is now 39.0 / 50 (Disfavored: False).",
+                world.Run("homage_spend odin 0", "homage_spend thor 0"));
             // Dormant deities do not decay, and a stored time later than now counts as no time passed.
             Assert.Equal(20f, FavorEngine.GetFavor(world.Player, DeityId.Tyr));
+            float thor = FavorEngine.GetFavor(world.Player, DeityId.Thor);
             world.Player.m_customData["VikingHomage_LastUpdate_Thor"] = "99999999.00";
             world.Run("wait 600");
-            Assert.Equal(38.08f, FavorEngine.GetFavor(world.Player, DeityId.Thor), 2);
+            Assert.Equal(thor, FavorEngine.GetFavor(world.Player, DeityId.Thor));
             ModConfig.DailyDecayRate.Value = 0f;
             try
             {
                 world.Player.m_customData["VikingHomage_LastUpdate_Thor"] = "0.00";
-                Assert.Equal(38.08f, FavorEngine.GetFavor(world.Player, DeityId.Thor), 2);
+                Assert.Equal(thor, FavorEngine.GetFavor(world.Player, DeityId.Thor));
             }
             finally
             {
