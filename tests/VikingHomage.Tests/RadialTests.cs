@@ -137,6 +137,25 @@ namespace VikingHomage.Tests
         }
 
         [Fact]
+        public void TheBackKeyReturnsFromASpellWheelToTheDeityWheelAndThenCloses()
+        {
+            var world = AwayFromFire();
+            world.Run("homage_set odin 40", "key G", "select 0");
+            Assert.Equal("Odin", Radial.CurrentConfig.LocalizedName);
+
+            string shown = world.Run("key Escape", "look");
+            Assert.Contains("Radial Homage: 0 Odin \"40 / 50\" | 1 Thor \"Dormant\"", shown);
+            Assert.Contains("Overlay: active", shown);
+            Assert.Contains("Need at least 30 Thor favor", world.Run("select 1"));
+            Assert.True(Radial.Active);
+
+            world.Run("key Escape");
+            Assert.False(Radial.Active);
+            world.Run("key G");
+            Assert.Equal("Homage", Radial.CurrentConfig.LocalizedName);
+        }
+
+        [Fact]
         public void TheHotkeyIsIgnoredInEveryBlockedState()
         {
             var world = AwayFromFire();

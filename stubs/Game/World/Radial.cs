@@ -109,6 +109,13 @@ namespace Valheim.UI
         private void Update()
         {
             if (!Active) return;
+            // The back input (Escape) opens the wheel this one was opened from, or closes the radial.
+            if (Input.GetKeyDown(KeyCode.Escape))
+            {
+                if (m_backConfig != null) Open(m_backConfig, null);
+                else QueuedClose();
+                return;
+            }
             RadialMenuElement selected = null;
             foreach (var element in m_elements)
             {
