@@ -378,7 +378,12 @@ namespace VikingHomage.Spells
             {
                 if (kv.Key != null)
                 {
-                    kv.Key.sharedMaterials = kv.Value.mats;
+                    // A Steel Skin flash cast over the shroud holds the shroud clones as its
+                    // originals: it takes these instead and puts them back when it ends.
+                    if (_steelOriginals.TryGetValue(kv.Key, out Material[] steelMats) && System.Array.Exists(steelMats, m => m != null && _shroudClones.Contains(m)))
+                        _steelOriginals[kv.Key] = kv.Value.mats;
+                    else
+                        kv.Key.sharedMaterials = kv.Value.mats;
                     kv.Key.shadowCastingMode = kv.Value.cast;
                 }
             }
@@ -509,8 +514,9 @@ namespace VikingHomage.Spells
                 float t = rb.Elapsed / rb.Duration;
                 UpdateVortexRibbonPositions(rb, t);
                 float fade = 0.65f * (1f - t);
-                rb.Line.startColor = new Color(0.85f, 0.88f, 0.92f, fade);
-                rb.Line.endColor = new Color(0.85f, 0.88f, 0.92f, 0f);
+                Color c = rb.Line.endColor;
+                rb.Line.startColor = new Color(c.r, c.g, c.b, fade);
+                rb.Line.endColor = new Color(c.r, c.g, c.b, 0f);
             }
         }
 
@@ -630,7 +636,11 @@ namespace VikingHomage.Spells
         {
             foreach (var kv in _steelOriginals)
             {
-                if (kv.Key != null) kv.Key.sharedMaterials = kv.Value;
+                // A shroud put on during the flash holds the steel clones as its originals: it
+                // takes these instead and keeps its own tint until it ends.
+                if (kv.Key != null && _shroudOriginals.TryGetValue(kv.Key, out var shroud) && System.Array.Exists(shroud.mats, m => m != null && _steelClones.Exists(e => e.Mat == m)))
+                    _shroudOriginals[kv.Key] = (kv.Value, shroud.cast);
+                else if (kv.Key != null) kv.Key.sharedMaterials = kv.Value;
             }
             _steelOriginals.Clear();
             for (int i = 0; i < _steelClones.Count; i++)
@@ -1759,7 +1769,8 @@ namespace VikingHomage.Spells
                 float fadeAlpha = bolt.Elapsed <= fadeStart
                     ? 1f
                     : Mathf.Clamp01(1f - (bolt.Elapsed - fadeStart) / Mathf.Max(0.01f, bolt.Duration - fadeStart));
-                Color c = new Color(0.65f, 0.92f, 1f, fadeAlpha);
+                Color c = bolt.Line.endColor;
+                c.a = fadeAlpha;
                 bolt.Line.startColor = c;
                 bolt.Line.endColor = c;
             }

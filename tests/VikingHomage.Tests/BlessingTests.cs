@@ -280,6 +280,32 @@ public sealed class BlessingTests : IDisposable
     }
 
     [Fact]
+    public void SteelSkinAndShroudEndingInEitherOrderGiveThePlayerBackItsOwnMaterials()
+    {
+        var world = TestWorld.Fresh();
+        Give(world, Bosses);
+        var body = P.gameObject.AddComponent<MeshRenderer>();
+        var own = new Material(Shader.Find("Standard"));
+        body.sharedMaterial = own;
+        Cast("odin_shroud");
+        Cast("tyr_steel_skin");
+        P.GetSEMan().RemoveStatusEffect(SE.ShroudHash);
+        Host.RunFrame(1f);
+        Assert.Same(own, body.sharedMaterial);
+
+        // Shroud put on during the flash outlasts it: the shroud's tint stays, then the own material comes back.
+        Cast("tyr_steel_skin");
+        P.GetSEMan().AddStatusEffect(SE.ShroudHash);
+        Host.RunFrame(1f);
+        Assert.NotSame(own, body.sharedMaterial);
+        Assert.True(body.sharedMaterial);
+        P.GetSEMan().RemoveStatusEffect(SE.ShroudHash);
+        Host.RunFrame();
+        Assert.Same(own, body.sharedMaterial);
+        Assert.Empty(Host.Errors);
+    }
+
+    [Fact]
     public void ChainLightningStrikesTheHitEnemyThenBouncesEightTimesWithinTenMetres()
     {
         var world = TestWorld.Fresh();

@@ -203,6 +203,8 @@ namespace VikingHomage.Tests
             Assert.Equal(bed.transform.position, world.Player.transform.position);
             var pillar = GameObject.Find("VikingHomage_BifrostPillar").GetComponent<LineRenderer>();
             Assert.True(Vector3.Distance(pillar.GetPosition(1), bed.transform.position) < 0.3f);
+            // Each of the five beams keeps its own colour while it fades.
+            Assert.Equal(5, Object.FindObjectsOfType<LineRenderer>().Where(l => l.name == pillar.name).Select(l => (l.startColor.r, l.startColor.g, l.startColor.b)).Distinct().Count());
 
             profile.SetCustomSpawnPoint(new Vector3(-40f, 0f, 60f));
             world.Run("wait 2");

@@ -269,6 +269,8 @@ namespace VikingHomage.Tests
             Vector3 wind = EnvMan.instance.GetWindDir();
             Assert.Equal(1f, wind.x, 4);
             Assert.Equal(0f, wind.z, 4);
+            Assert.All(Object.FindObjectsOfType<LineRenderer>().Where(l => l.name == "VikingHomage_StormcallerVortex"),
+                l => Assert.Equal((0.5f, 0.9f, 1f), (l.startColor.r, l.startColor.g, l.startColor.b)));
             player.SetControlledShip(null);
             Assert.Equal(new Vector3(0f, 0f, -1f), EnvMan.instance.GetWindDir());
             player.SetControlledShip(ship);
