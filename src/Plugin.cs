@@ -38,7 +38,7 @@ namespace VikingHomage
 
             // GetDirectoryName can return null, so the data files then load from the BepInEx
             // plugin folder.
-            string modDir = Path.GetDirectoryName(Info.Location) ?? BepInEx.Paths.PluginPath;
+            string modDir = Path.GetDirectoryName(Info.Location) ?? Paths.PluginPath;
             OfferingDatabase.Initialize(modDir);
             SpellCatalog.Initialize(modDir);
             HomageCommands.Register();

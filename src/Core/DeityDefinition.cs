@@ -4,7 +4,7 @@ using VikingHomage.Config;
 namespace VikingHomage.Core;
 
 /// <summary>
-/// Static catalog of the five deities and their current scaffold metadata.
+/// Static catalog of the five deities and their display metadata.
 /// </summary>
 public sealed class DeityDefinition
 {

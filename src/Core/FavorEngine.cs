@@ -67,7 +67,7 @@ public static class FavorEngine
         for (int i = 0; i < list.Count; i++)
         {
             // Matching ignores case, and the first spelling recorded is the one kept.
-            if (string.Equals(list[i], prefabName, System.StringComparison.OrdinalIgnoreCase)) return;
+            if (string.Equals(list[i], prefabName, StringComparison.OrdinalIgnoreCase)) return;
         }
         list.Add(prefabName);
         // Stored as one comma-joined string, so a prefab name containing a comma reads back as two
@@ -75,13 +75,13 @@ public static class FavorEngine
         player.m_customData[key] = string.Join(",", list);
     }
 
-    public static System.Collections.Generic.List<string> GetDiscoveredPrefabs(Player player, DeityId deity)
+    public static List<string> GetDiscoveredPrefabs(Player player, DeityId deity)
     {
-        var result = new System.Collections.Generic.List<string>();
+        var result = new List<string>();
         if (player == null) return result;
         if (player.m_customData.TryGetValue(DiscoveredKey(deity), out string raw) && !string.IsNullOrWhiteSpace(raw))
         {
-            string[] parts = raw.Split(new char[] { ',' }, System.StringSplitOptions.RemoveEmptyEntries);
+            string[] parts = raw.Split(new char[] { ',' }, StringSplitOptions.RemoveEmptyEntries);
             for (int i = 0; i < parts.Length; i++)
             {
                 string val = parts[i].Trim();
@@ -176,7 +176,7 @@ public static class FavorEngine
         for (int i = 0; i < BossMilestones.Length; i++)
         {
             var (key, trophyItem, _) = BossMilestones[i];
-            if (string.Equals(key, bossKey, System.StringComparison.OrdinalIgnoreCase))
+            if (string.Equals(key, bossKey, StringComparison.OrdinalIgnoreCase))
             {
                 return player.HaveUniqueKey(key) || (trophies != null && trophies.Contains(trophyItem));
             }
@@ -197,7 +197,7 @@ public static class FavorEngine
         for (int i = 0; i < BossMilestones.Length; i++)
         {
             var (key, _, displayName) = BossMilestones[i];
-            if (string.Equals(key, bossKey, System.StringComparison.OrdinalIgnoreCase))
+            if (string.Equals(key, bossKey, StringComparison.OrdinalIgnoreCase))
             {
                 return displayName;
             }
@@ -217,7 +217,7 @@ public static class FavorEngine
         for (int i = 0; i < BossMilestones.Length; i++)
         {
             var (key, _, _) = BossMilestones[i];
-            if (string.Equals(key, bossKey, System.StringComparison.OrdinalIgnoreCase))
+            if (string.Equals(key, bossKey, StringComparison.OrdinalIgnoreCase))
             {
                 return i + 1;
             }

@@ -6,7 +6,7 @@ using VikingLib.UI.Hub;
 namespace VikingHomage.Core;
 
 /// <summary>
-/// Admin-only console commands for testing scaffolded favor mechanics.
+/// Admin-only console commands for testing favor mechanics.
 /// </summary>
 public static class HomageCommands
 {
