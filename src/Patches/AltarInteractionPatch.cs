@@ -49,12 +49,12 @@ namespace VikingHomage.Patches
 
             var hoverObj = player.GetHoverObject();
             // Searching parents lets a hover over a child collider of the fireplace still find it.
-            Fireplace nearestAltar = hoverObj != null ? hoverObj.GetComponentInParent<Fireplace>() : null;
+            Fireplace hoveredAltar = hoverObj != null ? hoverObj.GetComponentInParent<Fireplace>() : null;
 
-            if (!IsValidAltar(nearestAltar))
+            if (!IsValidAltar(hoveredAltar))
                 return null;
 
-            return nearestAltar;
+            return hoveredAltar;
         }
 
         [HarmonyPatch(typeof(Fireplace), "GetHoverText")]

@@ -30,11 +30,11 @@ namespace VikingHomage.Patches
             if (!__runOriginal || !ModConfig.Enabled.Value) return true;
             // A five-element request on the deity wheel skips the original. The layer is forced to
             // hold all five deities, and the start offset is 0, so Odin takes the first slot.
-            if (__instance.CurrentConfig is HomageDeitiesRadialConfig && count == 5)
+            if (__instance.CurrentConfig is HomageDeitiesRadialConfig && count == DeityOrder.Length)
             {
                 // If reflection could not find these members they are null, and the conditional
                 // call silently does nothing.
-                MaxElementsProp?.SetValue(__instance, 5);
+                MaxElementsProp?.SetValue(__instance, DeityOrder.Length);
                 UpdateSegmentInfoMethod?.Invoke(__instance, null);
                 __instance.StartOffset = 0;
                 return false;
@@ -187,11 +187,11 @@ namespace VikingHomage.Patches
         private static readonly List<Graphic> _hiddenInfoGraphics = new List<Graphic>();
 
         // Per-slot composite stacks (dim base -> lit -> petrified tint -> glow)
-        private static readonly Image[] _tier1SectorDim = new Image[5];
-        private static readonly Image[] _tier1SectorLit = new Image[5];
-        private static readonly Image[] _tier1SectorPetrified = new Image[5];
-        private static readonly Image[] _tier1SectorGlow = new Image[5];
-        private static readonly GroupElement[] _tier1Elements = new GroupElement[5];
+        private static readonly Image[] _tier1SectorDim = new Image[DeityOrder.Length];
+        private static readonly Image[] _tier1SectorLit = new Image[DeityOrder.Length];
+        private static readonly Image[] _tier1SectorPetrified = new Image[DeityOrder.Length];
+        private static readonly Image[] _tier1SectorGlow = new Image[DeityOrder.Length];
+        private static readonly GroupElement[] _tier1Elements = new GroupElement[DeityOrder.Length];
         /// <summary>
         /// A start of -10 puts the elapsed time far outside the 0.38 s window, so no slot shakes
         /// until its first refused interaction.
@@ -278,7 +278,7 @@ namespace VikingHomage.Patches
                 overlayRect.anchorMax = new Vector2(0.5f, 0.5f);
                 overlayRect.pivot = new Vector2(0.5f, 0.5f);
 
-                for (int i = 0; i < 5; i++)
+                for (int i = 0; i < DeityOrder.Length; i++)
                 {
                     string key = DeityKeys[i];
                     // Dim must come first (bottom of the stack)
@@ -296,23 +296,23 @@ namespace VikingHomage.Patches
             }
 
             // Match stock container position and scale
-            RectTransform roverlayRect = _tier1ArtOverlay.GetComponent<RectTransform>();
+            RectTransform overlayRectTransform = _tier1ArtOverlay.GetComponent<RectTransform>();
             RectTransform containerRect = container as RectTransform;
             if (containerRect != null)
             {
-                roverlayRect.anchoredPosition = containerRect.anchoredPosition;
-                roverlayRect.localScale = containerRect.localScale;
+                overlayRectTransform.anchoredPosition = containerRect.anchoredPosition;
+                overlayRectTransform.localScale = containerRect.localScale;
             }
             else
             {
-                roverlayRect.anchoredPosition = Vector2.zero;
-                roverlayRect.localScale = Vector3.one;
+                overlayRectTransform.anchoredPosition = Vector2.zero;
+                overlayRectTransform.localScale = Vector3.one;
             }
 
             // Example: an ElementsDistance of 200 gives a 630 by 630 overlay; 520 is used when
             // radial data is absent.
-            float dist = RadialData.SO != null ? RadialData.SO.ElementsDistance * 3.15f : 520f;
-            roverlayRect.sizeDelta = new Vector2(dist, dist);
+            float overlaySize = RadialData.SO != null ? RadialData.SO.ElementsDistance * 3.15f : 520f;
+            overlayRectTransform.sizeDelta = new Vector2(overlaySize, overlaySize);
 
             // Place directly after the element container.
             if (container != null && container.parent == parent)
@@ -364,14 +364,14 @@ namespace VikingHomage.Patches
 
             Player player = Player.m_localPlayer;
             float cap = FavorEngine.GetFavorCap(player);
-            float disfavor = FavorEngine.GetDisfavorThreshold(player);
+            float disfavorThreshold = FavorEngine.GetDisfavorThreshold(player);
 
-            for (int i = 0; i < 5; i++)
+            for (int i = 0; i < DeityOrder.Length; i++)
             {
                 DeityId deity = DeityOrder[i];
                 bool awakened = FavorEngine.IsAwakened(player, deity);
                 float favor = FavorEngine.GetFavor(player, deity);
-                OfferingModalUI.ComputeDeityVisuals(awakened, favor, cap, disfavor, out float litAlpha, out float petAlpha, out Color glow);
+                OfferingModalUI.ComputeDeityVisuals(awakened, favor, cap, disfavorThreshold, out float litAlpha, out float petrifiedAlpha, out Color glow);
 
                 bool selected = _tier1Elements[i] != null && _tier1Elements[i].Selected;
                 // A missing element counts as unselected and fully opaque.
@@ -412,22 +412,22 @@ namespace VikingHomage.Patches
                     lit.rectTransform.anchoredPosition = shake;
                 }
 
-                Image pet = _tier1SectorPetrified[i];
-                if (pet != null)
+                Image petrified = _tier1SectorPetrified[i];
+                if (petrified != null)
                 {
-                    pet.color = new Color(factor, factor, factor, petAlpha * elementAlpha);
-                    pet.rectTransform.localScale = scale;
-                    pet.rectTransform.anchoredPosition = shake;
+                    petrified.color = new Color(factor, factor, factor, petrifiedAlpha * elementAlpha);
+                    petrified.rectTransform.localScale = scale;
+                    petrified.rectTransform.anchoredPosition = shake;
                 }
 
-                Image g = _tier1SectorGlow[i];
-                if (g != null)
+                Image glowImage = _tier1SectorGlow[i];
+                if (glowImage != null)
                 {
                     // Glow drops to 22% of its strength off the selected sector.
-                    float ga = (selected ? 1.0f : 0.22f) * glow.a * elementAlpha;
-                    g.color = new Color(glow.r, glow.g, glow.b, ga);
-                    g.rectTransform.localScale = scale;
-                    g.rectTransform.anchoredPosition = shake;
+                    float glowAlpha = (selected ? 1.0f : 0.22f) * glow.a * elementAlpha;
+                    glowImage.color = new Color(glow.r, glow.g, glow.b, glowAlpha);
+                    glowImage.rectTransform.localScale = scale;
+                    glowImage.rectTransform.anchoredPosition = shake;
                 }
             }
         }
@@ -480,7 +480,7 @@ namespace VikingHomage.Patches
                 _tier1ArtOverlay = null;
             }
             // The cached references are dropped so the next deity wheel rebuilds a fresh overlay.
-            for (int i = 0; i < 5; i++)
+            for (int i = 0; i < DeityOrder.Length; i++)
             {
                 _tier1SectorDim[i] = null;
                 _tier1SectorLit[i] = null;
@@ -509,14 +509,14 @@ namespace VikingHomage.Patches
 
                 // This holds the deity's current favour, so each subtitle reads spell cost against
                 // it, for example 25 / 60.
-                float cap = FavorEngine.GetFavor(Player.m_localPlayer, _deity);
+                float favor = FavorEngine.GetFavor(Player.m_localPlayer, _deity);
 
                 for (int i = 0; i < knownSpells.Count; i++)
                 {
                     SpellDefinition spell = knownSpells[i];
                     GroupElement element = UnityEngine.Object.Instantiate(RadialData.SO.GroupElement);
                     element.Init(new SpellLeafConfig(spell), null, radial);
-                    SubTitleProp?.SetValue(element, $"{spell.FavorCost:F0} / {cap:F0}");
+                    SubTitleProp?.SetValue(element, $"{spell.FavorCost:F0} / {favor:F0}");
                     // Choosing a spell always closes the wheel, whatever TryCast returns.
                     element.CloseOnInteract = () => true;
                     element.Interact = () => SpellCaster.TryCast(Player.m_localPlayer, spell);

@@ -56,10 +56,10 @@ namespace VikingHomage.Patches
 
             var weapon = player.GetCurrentWeapon();
             if (weapon?.m_shared == null) return;
-            var s = weapon.m_shared.m_skillType;
-            if (s == Skills.SkillType.Unarmed || s == Skills.SkillType.Bows ||
-                s == Skills.SkillType.Crossbows || s == Skills.SkillType.ElementalMagic ||
-                s == Skills.SkillType.BloodMagic) return;
+            var skillType = weapon.m_shared.m_skillType;
+            if (skillType == Skills.SkillType.Unarmed || skillType == Skills.SkillType.Bows ||
+                skillType == Skills.SkillType.Crossbows || skillType == Skills.SkillType.ElementalMagic ||
+                skillType == Skills.SkillType.BloodMagic) return;
 
             SpellCaster.MarkFlamebladeTarget(ctx.Target);
             float bonus = SpellCatalog.GetById("tyr_flameblade")?.FireDamage ?? 25f;
@@ -398,9 +398,9 @@ namespace VikingHomage.Patches
             Character? monster = __instance.GetComponent<Character>();
             if (monster != null && SpellCaster.IsFeared(monster))
             {
-                Player? localP = Player.m_localPlayer;
-                Vector3 fleeFrom = localP != null
-                    ? localP.transform.position
+                Player? localPlayer = Player.m_localPlayer;
+                Vector3 fleeFrom = localPlayer != null
+                    ? localPlayer.transform.position
                     : monster.transform.position - monster.transform.forward;
                 MonsterAiFleeMethod?.Invoke(__instance, new object[] { dt, fleeFrom });
                 __result = true;
@@ -565,13 +565,13 @@ namespace VikingHomage.Patches
             if (TameableNviewField?.GetValue(__instance) is ZNetView nview && nview.IsValid())
             {
                 nview.ClaimOwnership();
-                float taming;
-                if (TameableTamingTimeField?.GetValue(__instance) is float tick && tick > 0f)
-                    taming = tick;
+                float tamingTime;
+                if (TameableTamingTimeField?.GetValue(__instance) is float configuredTamingTime && configuredTamingTime > 0f)
+                    tamingTime = configuredTamingTime;
                 else
-                    taming = 1800f;
-                float left = nview.GetZDO().GetFloat(ZDOVars.s_tameTimeLeft, taming);
-                float next = Mathf.Max(0f, left - taming * 0.25f);
+                    tamingTime = 1800f;
+                float left = nview.GetZDO().GetFloat(ZDOVars.s_tameTimeLeft, tamingTime);
+                float next = Mathf.Max(0f, left - tamingTime * 0.25f);
                 nview.GetZDO().Set(ZDOVars.s_tameTimeLeft, next);
                 if (next <= 0.01f)
                 {
