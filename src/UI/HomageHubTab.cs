@@ -419,7 +419,7 @@ namespace VikingHomage.UI
                 return scroll;
             }
 
-            var sortable = new List<(string name, bool rejected, float bonus, float t0, float signed)>(discovered.Count);
+            var sortable = new List<(string name, bool rejected, float bonus, float baseValue, float favorGain)>(discovered.Count);
             for (int i = 0; i < discovered.Count; i++)
             {
                 string prefab = discovered[i];
@@ -435,18 +435,18 @@ namespace VikingHomage.UI
 
                 // Discovered items that are neither rejected nor evaluable are dropped from the
                 // list, though the badge still counts them.
-                if (!OfferingDatabase.TryEvaluateOffering(prefab, def.Id, out float t0, out float bonus))
+                if (!OfferingDatabase.TryEvaluateOffering(prefab, def.Id, out float baseValue, out float bonus))
                 {
                     continue;
                 }
 
-                // Favor shown per offering, e.g. t0 4 with bonus 1.5 gives +6.0.
-                float signed = t0 * bonus;
-                sortable.Add((display, false, bonus, t0, signed));
+                // Favor shown per offering, e.g. baseValue 4 with bonus 1.5 gives +6.0.
+                float favorGain = baseValue * bonus;
+                sortable.Add((display, false, bonus, baseValue, favorGain));
             }
 
             // Order is accepted before rejected (false sorts first), then bonus descending, then
-            // t0 descending, then name ignoring case.
+            // baseValue descending, then name ignoring case.
             sortable.Sort((a, b) =>
             {
                 int rejectCmp = a.rejected.CompareTo(b.rejected);
@@ -455,14 +455,14 @@ namespace VikingHomage.UI
                     return rejectCmp;
                 }
 
-                int signedCmp = b.bonus.CompareTo(a.bonus);
-                if (signedCmp != 0)
+                int bonusCmp = b.bonus.CompareTo(a.bonus);
+                if (bonusCmp != 0)
                 {
-                    return signedCmp;
+                    return bonusCmp;
                 }
 
-                int t0Cmp = b.t0.CompareTo(a.t0);
-                return t0Cmp != 0 ? t0Cmp : string.Compare(a.name, b.name, StringComparison.OrdinalIgnoreCase);
+                int baseValueCmp = b.baseValue.CompareTo(a.baseValue);
+                return baseValueCmp != 0 ? baseValueCmp : string.Compare(a.name, b.name, StringComparison.OrdinalIgnoreCase);
             });
 
             for (int i = 0; i < sortable.Count; i++)
@@ -488,7 +488,7 @@ namespace VikingHomage.UI
                 {
                     Label = entry.name,
                     SingleSource = rankLabel,
-                    Value = $"+{entry.signed:F1} Favor",
+                    Value = $"+{entry.favorGain:F1} Favor",
                     ToneKey = tone
                 });
             }
@@ -507,12 +507,12 @@ namespace VikingHomage.UI
                 var prefab = ObjectDB.instance.GetItemPrefab(prefabName);
                 if (prefab != null && prefab.TryGetComponent<ItemDrop>(out var drop))
                 {
-                    var itemName = drop.m_itemData?.m_shared;
-                    if (itemName != null)
+                    var shared = drop.m_itemData?.m_shared;
+                    if (shared != null)
                     {
                         return Localization.instance == null
-                            ? itemName.m_name
-                            : Localization.instance.Localize(itemName.m_name);
+                            ? shared.m_name
+                            : Localization.instance.Localize(shared.m_name);
                     }
                 }
             }

@@ -49,12 +49,12 @@ namespace VikingHomage.UI
         /// <summary>
         /// These are sized to the five entries of DeityOrder and indexed the same way.
         /// </summary>
-        private static readonly Image[] _sectorDim = new Image[5];
-        private static readonly Image[] _sectorLit = new Image[5];
-        private static readonly Image[] _sectorGlow = new Image[5];
-        private static readonly Image[] _sectorPetrified = new Image[5];
-        private static readonly Image[] _affinityGlow = new Image[5];
-        private static readonly Image[] _selectGlow = new Image[5];
+        private static readonly Image[] _sectorDim = new Image[DeityOrder.Length];
+        private static readonly Image[] _sectorLit = new Image[DeityOrder.Length];
+        private static readonly Image[] _sectorGlow = new Image[DeityOrder.Length];
+        private static readonly Image[] _sectorPetrified = new Image[DeityOrder.Length];
+        private static readonly Image[] _affinityGlow = new Image[DeityOrder.Length];
+        private static readonly Image[] _selectGlow = new Image[DeityOrder.Length];
         private static RectTransform _wheelRt;
         /// <summary>
         /// A start time well in the past means "no shake", because elapsed is then far beyond 0.45
@@ -376,7 +376,7 @@ namespace VikingHomage.UI
             // are stacked; then all affinity layers, then the selection glows, then the frame on
             // top, then the bowl. Overlay layers take no raycasts, so clicks reach only the wheel
             // background and the bowl.
-            for (var i = 0; i < 5; i++)
+            for (var i = 0; i < DeityOrder.Length; i++)
             {
                 var key = DeityKeys[i];
                 _sectorDim[i] = CreateFullWheelLayer($"Sector_{key}_Dim", wheel.transform, $"sector_{key}_dim.png");
@@ -385,13 +385,13 @@ namespace VikingHomage.UI
                 _sectorPetrified[i] = CreateFullWheelLayer($"Sector_{key}_Petrified", wheel.transform, $"sector_{key}_petrified.png");
             }
 
-            for (var i = 0; i < 5; i++)
+            for (var i = 0; i < DeityOrder.Length; i++)
             {
                 _affinityGlow[i] = CreateFullWheelLayer(
                     $"Affinity_{DeityKeys[i]}", wheel.transform, $"affinity_{DeityKeys[i]}.png");
             }
 
-            for (var i = 0; i < 5; i++)
+            for (var i = 0; i < DeityOrder.Length; i++)
             {
                 _selectGlow[i] = CreateFullWheelLayer($"Select_{DeityKeys[i]}", wheel.transform, $"select_{DeityKeys[i]}.png");
             }
@@ -625,7 +625,7 @@ namespace VikingHomage.UI
                 : prefab;
 
             if (!OfferingDatabase.TryEvaluateOffering(prefab, _selectedDeity,
-                    out var favorDelta, out var multiplier))
+                    out var baseValue, out var multiplier))
             {
                 // Clearing the cursor drag returns the item to its slot. Nothing has been removed
                 // from the inventory at this point.
@@ -644,7 +644,6 @@ namespace VikingHomage.UI
                     _rejectionMessage = $"{localizedName} is not accepted by the gods.";
                 }
 
-                _holdingBowl = false;
                 _shakeStartTime = Time.unscaledTime;
                 VikingLib.UI.Hub.VikingHubTheme.PlaySfx("sfx_unarmed_hit");
                 RefreshContents();
@@ -698,9 +697,9 @@ namespace VikingHomage.UI
             _rejectionMessage = null;
             FavorEngine.RecordDiscovery(player, _selectedDeity, prefab);
             // The altar's multiplier stacks multiplicatively on the item's deity multiplier.
-            var offeringMultiplier = AltarInteractionPatch.GetAltarMultiplier(_activeAltar);
+            var altarMultiplier = AltarInteractionPatch.GetAltarMultiplier(_activeAltar);
             var preview = FavorEngine.ApplyOffering(
-                player, _selectedDeity, favorDelta, multiplier * offeringMultiplier);
+                player, _selectedDeity, baseValue, multiplier * altarMultiplier);
             // This stops repeat offerings once this one has reached the cap.
             if (preview.NewFavor >= cap - 0.01f)
             {
@@ -740,9 +739,9 @@ namespace VikingHomage.UI
 
             // The altar bonus is shown as a percentage only when it is meaningfully above 1. A
             // multiplier of 1.25 shows "+25%".
-            var altarNote = offeringMultiplier > 1.01f
+            var altarNote = altarMultiplier > 1.01f
                 ? $" [{AltarInteractionPatch.GetAltarLabel(_activeAltar)} " +
-                  $"+{Mathf.RoundToInt((offeringMultiplier - 1f) * 100f)}%]"
+                  $"+{Mathf.RoundToInt((altarMultiplier - 1f) * 100f)}%]"
                 : string.Empty;
             player.Message(
                 MessageHud.MessageType.TopLeft,
@@ -769,7 +768,7 @@ namespace VikingHomage.UI
             var cap = FavorEngine.GetFavorCap(player);
             var threshold = FavorEngine.GetDisfavorThreshold(player);
 
-            for (var i = 0; i < 5; i++)
+            for (var i = 0; i < DeityOrder.Length; i++)
             {
                 var deity = DeityOrder[i];
                 var awakened = FavorEngine.IsAwakened(player, deity);
@@ -840,10 +839,10 @@ namespace VikingHomage.UI
             }
             else
             {
-                var disfavorFraction = Mathf.Clamp01((favor - threshold) / 10f);
+                var recoveryFraction = Mathf.Clamp01((favor - threshold) / 10f);
                 // Petrification eases out steeply. At threshold + 5, the fraction is 0.5 and
                 // petrifiedAlpha = 0.5^2.5 ≈ 0.18. From threshold + 10 upward it is 0.
-                petrifiedAlpha = Mathf.Pow(1f - disfavorFraction, 2.5f);
+                petrifiedAlpha = Mathf.Pow(1f - recoveryFraction, 2.5f);
             }
 
             // If cap is not above the threshold, t stays 0 instead of dividing by zero or by a
@@ -904,7 +903,7 @@ namespace VikingHomage.UI
             var cap = FavorEngine.GetFavorCap(player);
             var threshold = FavorEngine.GetDisfavorThreshold(player);
 
-            for (var i = 0; i < 5; i++)
+            for (var i = 0; i < DeityOrder.Length; i++)
             {
                 var key = DeityKeys[i];
                 var deity = DeityOrder[i];
