@@ -78,7 +78,7 @@ namespace VikingHomage.Spells {
         /// <summary>
         /// Fallback duration in seconds, used when a spell has no catalog entry.
         /// </summary>
-        private const float DurationSeconds = 600f;
+        private const float DefaultDurationSeconds = 600f;
         private const float SightRange = 90f;
 
         public static void RegisterAll(ObjectDB odb) {
@@ -86,21 +86,21 @@ namespace VikingHomage.Spells {
 
             // The Rested icon is the fallback for any blessing whose own icon fails to load, with
             // the atlas hub icon used if that is missing too.
-            Sprite fallback = odb.GetStatusEffect("Rested".GetStableHashCode())?.m_icon
+            Sprite fallback = odb.GetStatusEffect(SEMan.s_statusEffectRested)?.m_icon
                 ?? WheelSpriteAtlas.Load("hub_homage.png");
 
             SpellDefinition vigilDef = SpellCatalog.GetById("heimdall_vigil");
             RegisterIfMissing(odb, "SE_HomageVigil", "Vigil", "Nearby creatures glow through terrain.",
-                WheelSpriteAtlas.LoadSpellIcon("heimdall_vigil") ?? fallback, vigilDef?.DurationSeconds ?? DurationSeconds);
+                WheelSpriteAtlas.LoadSpellIcon("heimdall_vigil") ?? fallback, vigilDef?.DurationSeconds ?? DefaultDurationSeconds);
 
             SpellDefinition shroudDef = SpellCatalog.GetById("odin_shroud");
             RegisterIfMissing(odb, "SE_HomageShroud", "Shroud", "Undetectable by creatures until you harm one or take damage.",
-                WheelSpriteAtlas.LoadSpellIcon("odin_shroud") ?? fallback, shroudDef?.DurationSeconds ?? DurationSeconds);
+                WheelSpriteAtlas.LoadSpellIcon("odin_shroud") ?? fallback, shroudDef?.DurationSeconds ?? DefaultDurationSeconds);
 
             SpellDefinition ravensWingsDef = SpellCatalog.GetById("odin_ravens_wings");
             SE_Stats ravensWingsSe = RegisterIfMissing(odb, "SE_HomageRavensWings", "Raven's Wings",
                 "Glide gently and take no fall damage.", WheelSpriteAtlas.LoadSpellIcon("odin_ravens_wings") ?? fallback,
-                ravensWingsDef?.DurationSeconds ?? DurationSeconds);
+                ravensWingsDef?.DurationSeconds ?? DefaultDurationSeconds);
             if (ravensWingsSe != null) {
                 // -1 cancels the whole fall damage, matching the tooltip's "no fall damage". The
                 // fall-speed cap of 5 gives the gliding descent.
@@ -112,11 +112,11 @@ namespace VikingHomage.Spells {
             float fortunePct = fortuneDef?.YieldBonusPercent ?? 25f;
             RegisterIfMissing(odb, "SE_HomageFortune", "Fortune",
                 $"+{fortunePct:0}% gathering, mining, woodcutting, and monster drops.",
-                WheelSpriteAtlas.LoadSpellIcon("odin_fortune") ?? fallback, fortuneDef?.DurationSeconds ?? DurationSeconds);
+                WheelSpriteAtlas.LoadSpellIcon("odin_fortune") ?? fallback, fortuneDef?.DurationSeconds ?? DefaultDurationSeconds);
 
             SpellDefinition forgefireDef = SpellCatalog.GetById("thor_forgefire");
             RegisterIfMissing(odb, "SE_HomageForgefire", "Forgefire", "Nearby smelters, kilns, and windmills run faster.",
-                WheelSpriteAtlas.LoadSpellIcon("thor_forgefire") ?? fallback, forgefireDef?.DurationSeconds ?? DurationSeconds);
+                WheelSpriteAtlas.LoadSpellIcon("thor_forgefire") ?? fallback, forgefireDef?.DurationSeconds ?? DefaultDurationSeconds);
 
             SpellDefinition stormcallerDef = SpellCatalog.GetById("thor_stormcaller");
             RegisterIfMissing(odb, "SE_HomageStormcaller", "Stormcaller", "Favorable winds fill your sails.",
@@ -125,28 +125,27 @@ namespace VikingHomage.Spells {
             SpellDefinition chainLightningDef = SpellCatalog.GetById("thor_chain_lightning");
             RegisterIfMissing(odb, "SE_HomageChainLightning", "Chain-lightning", "Your next weapon hit on an enemy unleashes Chain-lightning.",
                 WheelSpriteAtlas.LoadSpellIcon("thor_chain_lightning") ?? fallback,
-                chainLightningDef != null && chainLightningDef.DurationSeconds > 0f ? chainLightningDef.DurationSeconds : DurationSeconds);
+                chainLightningDef != null && chainLightningDef.DurationSeconds > 0f ? chainLightningDef.DurationSeconds : DefaultDurationSeconds);
 
             SpellDefinition shockwaveDef = SpellCatalog.GetById("tyr_shockwave");
             RegisterIfMissing(odb, "SE_HomageShockwave", "Shockwave",
                 "Erupts with a staggering shockwave when enemy damage drops you below 50% health.",
                 WheelSpriteAtlas.LoadSpellIcon("tyr_shockwave") ?? fallback,
-                shockwaveDef != null && shockwaveDef.DurationSeconds > 0f ? shockwaveDef.DurationSeconds : DurationSeconds);
+                shockwaveDef != null && shockwaveDef.DurationSeconds > 0f ? shockwaveDef.DurationSeconds : DefaultDurationSeconds);
 
-            SpellCatalog.GetById("tyr_dread");
-            // Dread always lasts DurationSeconds (600 s); the catalog is not used for its
+            // Dread always lasts DefaultDurationSeconds (600 s); the catalog is not used for its
             // duration.
             RegisterIfMissing(odb, "SE_HomageDread", "Dread",
                 "Unleashes a terrifying roar that sends nearby foes fleeing when enemy damage drops you below 50% health.",
-                WheelSpriteAtlas.LoadSpellIcon("tyr_dread") ?? fallback, DurationSeconds);
+                WheelSpriteAtlas.LoadSpellIcon("tyr_dread") ?? fallback, DefaultDurationSeconds);
 
             SpellDefinition steelSkinDef = SpellCatalog.GetById("tyr_steel_skin");
             // The multiplier scales damage taken, so the tooltip shows its complement: 0.75 gives
             // "25% less physical damage taken". The same 0.75 default is used when the modifier is
             // applied.
-            float steelSkinResPct = steelSkinDef?.PhysicalDamageMultiplier ?? 0.75f;
-            RegisterIfMissing(odb, "SE_HomageSteelSkin", "Steel-skin", $"{(1f - steelSkinResPct) * 100f:0}% less physical damage taken.",
-                WheelSpriteAtlas.LoadSpellIcon("tyr_steel_skin") ?? fallback, steelSkinDef?.DurationSeconds ?? DurationSeconds);
+            float steelSkinDamageMultiplier = steelSkinDef?.PhysicalDamageMultiplier ?? 0.75f;
+            RegisterIfMissing(odb, "SE_HomageSteelSkin", "Steel-skin", $"{(1f - steelSkinDamageMultiplier) * 100f:0}% less physical damage taken.",
+                WheelSpriteAtlas.LoadSpellIcon("tyr_steel_skin") ?? fallback, steelSkinDef?.DurationSeconds ?? DefaultDurationSeconds);
 
             SpellDefinition berserkDef = SpellCatalog.GetById("tyr_berserk");
             float berserkAttackPct = berserkDef?.AttackSpeedBonusPercent ?? 25f;
@@ -158,18 +157,18 @@ namespace VikingHomage.Spells {
             SpellDefinition flamebladeDef = SpellCatalog.GetById("tyr_flameblade");
             float fireDamage = flamebladeDef?.FireDamage ?? 25f;
             RegisterIfMissing(odb, "SE_HomageFlameblade", "Flameblade", $"Melee attacks deal +{fireDamage:0} bonus fire damage.",
-                WheelSpriteAtlas.LoadSpellIcon("tyr_flameblade") ?? fallback, flamebladeDef?.DurationSeconds ?? DurationSeconds);
+                WheelSpriteAtlas.LoadSpellIcon("tyr_flameblade") ?? fallback, flamebladeDef?.DurationSeconds ?? DefaultDurationSeconds);
 
             SpellDefinition featherStepDef = SpellCatalog.GetById("heimdall_feather_step");
             float featherStepSpeedPct = featherStepDef?.SpeedBonusPercent ?? 25f;
             SE_Stats featherStepSe = RegisterIfMissing(odb, "SE_HomageFeatherStep", "Feather-step", $"+{featherStepSpeedPct:0}% movement speed. Removed on taking damage.",
-                WheelSpriteAtlas.LoadSpellIcon("heimdall_feather_step") ?? fallback, featherStepDef?.DurationSeconds ?? DurationSeconds);
+                WheelSpriteAtlas.LoadSpellIcon("heimdall_feather_step") ?? fallback, featherStepDef?.DurationSeconds ?? DefaultDurationSeconds);
             // Speed modifier is a fraction: 25% becomes 0.25.
             if (featherStepSe != null) featherStepSe.m_speedModifier = featherStepSpeedPct / 100f;
 
             SpellDefinition waterWalkDef = SpellCatalog.GetById("heimdall_water_walk");
             RegisterIfMissing(odb, "SE_HomageWaterWalk", "Water-walk", "Walk across water.",
-                WheelSpriteAtlas.LoadSpellIcon("heimdall_water_walk") ?? fallback, waterWalkDef?.DurationSeconds ?? DurationSeconds);
+                WheelSpriteAtlas.LoadSpellIcon("heimdall_water_walk") ?? fallback, waterWalkDef?.DurationSeconds ?? DefaultDurationSeconds);
 
             SpellDefinition bifrostArrowDef = SpellCatalog.GetById("heimdall_bifrost_arrow");
             RegisterIfMissing(odb, "SE_HomageBifrostArrow", "Bifrost Arrow", "Your next arrow teleports you where it lands.",
@@ -177,7 +176,7 @@ namespace VikingHomage.Spells {
 
             SpellDefinition sanctuaryDef = SpellCatalog.GetById("freya_sanctuary");
             SE_Stats sanctuarySe = RegisterIfMissing(odb, "SE_HomageSanctuary", "Sanctuary",
-                "Shielded from rain and cold with gentle restoration outdoors.", WheelSpriteAtlas.LoadSpellIcon("freya_sanctuary") ?? fallback, sanctuaryDef?.DurationSeconds ?? DurationSeconds);
+                "Shielded from rain and cold with gentle restoration outdoors.", WheelSpriteAtlas.LoadSpellIcon("freya_sanctuary") ?? fallback, sanctuaryDef?.DurationSeconds ?? DefaultDurationSeconds);
             if (sanctuarySe != null) {
                 // 1.2 means health and stamina regenerate 20% faster.
                 sanctuarySe.m_healthRegenMultiplier = 1.2f;
@@ -188,13 +187,13 @@ namespace VikingHomage.Spells {
             float greenThumbReductionPct = greenThumbDef?.RemainingTimeReductionPercent ?? 60f;
             RegisterIfMissing(odb, "SE_HomageGreenThumb", "Green thumb",
                 $"Crops and saplings you plant mature {greenThumbReductionPct:0}% faster.", 
-                WheelSpriteAtlas.LoadSpellIcon("freya_green_thumb") ?? fallback, greenThumbDef != null && greenThumbDef.DurationSeconds > 0f ? greenThumbDef.DurationSeconds : DurationSeconds);
+                WheelSpriteAtlas.LoadSpellIcon("freya_green_thumb") ?? fallback, greenThumbDef != null && greenThumbDef.DurationSeconds > 0f ? greenThumbDef.DurationSeconds : DefaultDurationSeconds);
 
             SpellDefinition regrowthDef = SpellCatalog.GetById("freya_regrowth");
             float regrowthHealPct = regrowthDef?.HealPercent ?? 40f;
             RegisterIfMissing(odb, "SE_HomageRegrowth", "Regrowth",
                 $"Restores {regrowthHealPct:0}% max health over 15s when enemy damage drops you below 50% health.",
-                WheelSpriteAtlas.LoadSpellIcon("freya_regrowth") ?? fallback, regrowthDef?.DurationSeconds ?? DurationSeconds);
+                WheelSpriteAtlas.LoadSpellIcon("freya_regrowth") ?? fallback, regrowthDef?.DurationSeconds ?? DefaultDurationSeconds);
             // The healing phase lasts 15 s to match its tooltip and shares Regrowth's icon. It is
             // kept separate from the Regrowth blessing itself.
             RegisterIfMissing(odb, "SE_HomageRegrowthActive", "Regrowth (Healing)",
@@ -214,7 +213,7 @@ namespace VikingHomage.Spells {
             RegisterIfMissing(odb, "SE_HomageLifespark", "Lifespark",
                 $"Prevents fatal damage once, restoring {lifesparkHealPct:0}% health.",
                 WheelSpriteAtlas.LoadSpellIcon("freya_lifespark") ?? fallback,
-                lifesparkDef?.DurationSeconds ?? DurationSeconds);
+                lifesparkDef?.DurationSeconds ?? DefaultDurationSeconds);
 
             // Disfavor gets no timer. Its presence is driven by SyncStatusEffect in
             // UpdateDisfavorEffects.
@@ -290,8 +289,8 @@ namespace VikingHomage.Spells {
             if (hasSteelSkin && !_steelSkinStatApplied) {
                 // The catalog value is read when the modifier is added. A later catalog change
                 // takes effect only after the effect ends and is applied again.
-                float resPct = SpellCatalog.GetById("tyr_steel_skin")?.PhysicalDamageMultiplier ?? 0.75f;
-                CharacterStatManager.AddModifier(player, StatModifier.Multiplier(CharacterStats.ResistancePhysical, resPct, "Steel-skin", ownerKey: SteelSkinOwnerKey));
+                float damageMultiplier = SpellCatalog.GetById("tyr_steel_skin")?.PhysicalDamageMultiplier ?? 0.75f;
+                CharacterStatManager.AddModifier(player, StatModifier.Multiplier(CharacterStats.ResistancePhysical, damageMultiplier, "Steel-skin", ownerKey: SteelSkinOwnerKey));
                 _steelSkinStatApplied = true;
             } else if (!hasSteelSkin && _steelSkinStatApplied) {
                 CharacterStatManager.RemoveModifiersByOwner(player, SteelSkinOwnerKey);
@@ -302,11 +301,11 @@ namespace VikingHomage.Spells {
             if (hasFortune && !_fortuneStatApplied) {
                 // The percent is turned into a factor: 25% gives 1.25. The default must stay equal
                 // to the one used for the tooltip in RegisterAll.
-                float fortunePct = 1f + ((SpellCatalog.GetById("odin_fortune")?.YieldBonusPercent ?? 25f) / 100f);
-                CharacterStatManager.AddModifier(player, StatModifier.Multiplier(CharacterStats.MonsterDropYield, fortunePct, "Fortune", ownerKey: FortuneOwnerKey));
-                CharacterStatManager.AddModifier(player, StatModifier.Multiplier(CharacterStats.ForagingYield, fortunePct, "Fortune", ownerKey: FortuneOwnerKey));
-                CharacterStatManager.AddModifier(player, StatModifier.Multiplier(CharacterStats.MiningYield, fortunePct, "Fortune", ownerKey: FortuneOwnerKey));
-                CharacterStatManager.AddModifier(player, StatModifier.Multiplier(CharacterStats.WoodcuttingYield, fortunePct, "Fortune", ownerKey: FortuneOwnerKey));
+                float fortuneMultiplier = 1f + ((SpellCatalog.GetById("odin_fortune")?.YieldBonusPercent ?? 25f) / 100f);
+                CharacterStatManager.AddModifier(player, StatModifier.Multiplier(CharacterStats.MonsterDropYield, fortuneMultiplier, "Fortune", ownerKey: FortuneOwnerKey));
+                CharacterStatManager.AddModifier(player, StatModifier.Multiplier(CharacterStats.ForagingYield, fortuneMultiplier, "Fortune", ownerKey: FortuneOwnerKey));
+                CharacterStatManager.AddModifier(player, StatModifier.Multiplier(CharacterStats.MiningYield, fortuneMultiplier, "Fortune", ownerKey: FortuneOwnerKey));
+                CharacterStatManager.AddModifier(player, StatModifier.Multiplier(CharacterStats.WoodcuttingYield, fortuneMultiplier, "Fortune", ownerKey: FortuneOwnerKey));
                 _fortuneStatApplied = true;
             } else if (!hasFortune && _fortuneStatApplied) {
                 CharacterStatManager.RemoveModifiersByOwner(player, FortuneOwnerKey);
@@ -316,10 +315,10 @@ namespace VikingHomage.Spells {
             bool hasBerserk = seMan.HaveStatusEffect(BerserkHash);
             if (hasBerserk && !_berserkStatApplied) {
                 SpellDefinition def = SpellCatalog.GetById("tyr_berserk");
-                float berserkAttackPct = 1f + ((def?.AttackSpeedBonusPercent ?? 25f) / 100f);
-                float berserkMeleePct = 1f + ((def?.MeleeDamageBonusPercent ?? 25f) / 100f);
-                CharacterStatManager.AddModifier(player, StatModifier.Multiplier(CharacterStats.AttackSpeed, berserkAttackPct, "Berserk", ownerKey: BerserkOwnerKey));
-                CharacterStatManager.AddModifier(player, StatModifier.Multiplier(CharacterStats.DamageMelee, berserkMeleePct, "Berserk", ownerKey: BerserkOwnerKey));
+                float attackSpeedMultiplier = 1f + ((def?.AttackSpeedBonusPercent ?? 25f) / 100f);
+                float meleeDamageMultiplier = 1f + ((def?.MeleeDamageBonusPercent ?? 25f) / 100f);
+                CharacterStatManager.AddModifier(player, StatModifier.Multiplier(CharacterStats.AttackSpeed, attackSpeedMultiplier, "Berserk", ownerKey: BerserkOwnerKey));
+                CharacterStatManager.AddModifier(player, StatModifier.Multiplier(CharacterStats.DamageMelee, meleeDamageMultiplier, "Berserk", ownerKey: BerserkOwnerKey));
                 _berserkStatApplied = true;
             } else if (!hasBerserk && _berserkStatApplied) {
                 CharacterStatManager.RemoveModifiersByOwner(player, BerserkOwnerKey);
@@ -555,12 +554,12 @@ namespace VikingHomage.Spells {
                 if (Vector3.Distance(pPos, c.transform.position) > vigilRange) continue;
 
                 // Enemies glow red, everything else blue, both at roughly 0.37 alpha.
-                Color col = BaseAI.IsEnemy(player, c) ? new Color(1f, 0.2f, 0.18f, 0.38f) : new Color(0.25f, 0.65f, 1f, 0.36f);
-                Collider col2 = c.GetCollider();
+                Color color = BaseAI.IsEnemy(player, c) ? new Color(1f, 0.2f, 0.18f, 0.38f) : new Color(0.25f, 0.65f, 1f, 0.36f);
+                Collider collider = c.GetCollider();
                 // Size is the larger of the collider's width and height times 0.7, clamped to
                 // 0.9..3.5. A 2 m wide collider gives 1.4, and no collider gives 1.6 × 0.7 = 1.12.
-                float size = Mathf.Clamp((col2 != null ? Mathf.Max(col2.bounds.size.x, col2.bounds.size.y) : 1.6f) * 0.7f, 0.9f, 3.5f);
-                DrawFuzzyAura(c.GetCenterPoint(), camRight, camUp, size, col);
+                float size = Mathf.Clamp((collider != null ? Mathf.Max(collider.bounds.size.x, collider.bounds.size.y) : 1.6f) * 0.7f, 0.9f, 3.5f);
+                DrawFuzzyAura(c.GetCenterPoint(), camRight, camUp, size, color);
             }
 
             GL.End();

@@ -82,7 +82,7 @@ namespace VikingHomage.Spells
         private static readonly FieldInfo LegField = AccessTools.Field(typeof(Humanoid), "m_legItem");
         private static readonly FieldInfo ShoulderField = AccessTools.Field(typeof(Humanoid), "m_shoulderItem");
         private static readonly FieldInfo UtilityField = AccessTools.Field(typeof(Humanoid), "m_utilityItem");
-        private static readonly List<UnityEngine.Renderer> _hiddenRideRenderers = new List<UnityEngine.Renderer>();
+        private static readonly List<Renderer> _hiddenRideRenderers = new List<Renderer>();
         public static readonly HashSet<Plant> TrackedPlants = new HashSet<Plant>();
         public static readonly HashSet<Pickable> TrackedPickables = new HashSet<Pickable>();
         public static readonly HashSet<ItemDrop> TrackedItemDrops = new HashSet<ItemDrop>();
@@ -124,7 +124,7 @@ namespace VikingHomage.Spells
         /// Uses 0.35 as a blend threshold: the camera counts as away once the blend passes 0.35 and
         /// not while exiting.
         /// </summary>
-        public static bool IsRavenCameraAway => IsRavenEyeActive && !_ravenExiting && _ravenBlend > CastLockMinGrace;
+        public static bool IsRavenCameraAway => IsRavenEyeActive && !_ravenExiting && _ravenBlend > 0.35f;
         public static Vector3 RavenEyePosition => _ravenPos;
 
         public static bool IsRidingBifrostArrow(Player player) =>

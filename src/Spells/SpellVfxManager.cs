@@ -762,9 +762,9 @@ namespace VikingHomage.Spells
             int max = Mathf.Min(plantPositions.Count, 24);
             for (int i = 0; i < max; i++)
             {
-                Vector3 pp = plantPositions[i];
-                if (pp == Vector3.zero) continue;
-                SpawnParticleBurst(pp + Vector3.up * 0.25f, 8, new Color(0.65f, 1.0f, 0.45f, 0.90f), 0.18f, 0.85f, 0.9f, 2.0f, -0.10f, 0.30f, additive: true);
+                Vector3 plantPos = plantPositions[i];
+                if (plantPos == Vector3.zero) continue;
+                SpawnParticleBurst(plantPos + Vector3.up * 0.25f, 8, new Color(0.65f, 1.0f, 0.45f, 0.90f), 0.18f, 0.85f, 0.9f, 2.0f, -0.10f, 0.30f, additive: true);
             }
         }
 
@@ -1078,13 +1078,13 @@ namespace VikingHomage.Spells
             for (int i = 0; i < colors.Length; i++)
             {
                 float angle = i * (Mathf.PI * 2f / colors.Length);
-                Vector3 pip = new Vector3(Mathf.Cos(angle) * 0.1f, 0f, Mathf.Sin(angle) * 0.1f);
+                Vector3 offset = new Vector3(Mathf.Cos(angle) * 0.1f, 0f, Mathf.Sin(angle) * 0.1f);
                 GameObject go = new GameObject("VikingHomage_BifrostHandBeam");
                 LineRenderer lr = go.AddComponent<LineRenderer>();
                 lr.useWorldSpace = true;
                 lr.positionCount = 2;
-                lr.SetPosition(0, pos + pip + Vector3.up * 22f);
-                lr.SetPosition(1, pos + pip);
+                lr.SetPosition(0, pos + offset + Vector3.up * 22f);
+                lr.SetPosition(1, pos + offset);
                 lr.startWidth = 0.10f;
                 lr.endWidth = 0.16f;
                 lr.material = _lineMat;
@@ -1094,8 +1094,8 @@ namespace VikingHomage.Spells
                 {
                     Go = go,
                     Line = lr,
-                    Start = pos + pip + Vector3.up * 22f,
-                    End = pos + pip,
+                    Start = pos + offset + Vector3.up * 22f,
+                    End = pos + offset,
                     TravelDuration = 0.06f,
                     Elapsed = 0f,
                     Duration = 0.6f,
@@ -1363,9 +1363,7 @@ namespace VikingHomage.Spells
             if (_flamebladeGo != null && _flamebladeGo.transform.parent == meleeObj.transform) return;
             if (_flamebladeGo != null) UnityEngine.Object.Destroy(_flamebladeGo);
 
-            Vector3 posInWeapon;
-            float scale;
-            ComputeWeaponBladePlacement(meleeObj, out posInWeapon, out scale);
+            ComputeWeaponBladePlacement(meleeObj, out Vector3 posInWeapon, out float scale);
 
             GameObject burnPrefab = ZNetScene.instance != null ? ZNetScene.instance.GetPrefab("vfx_Burning") : null;
             if (burnPrefab != null)
@@ -1631,7 +1629,7 @@ namespace VikingHomage.Spells
             lr.material = _lineMat;
             lr.startColor = color;
             lr.endColor = color;
-            ActiveRing rb = new ActiveRing
+            ActiveRing ring = new ActiveRing
             {
                 Go = ringGo,
                 Line = lr,
@@ -1642,8 +1640,8 @@ namespace VikingHomage.Spells
                 Duration = duration,
                 BaseColor = color
             };
-            SetRingPositions(rb, startRadius);
-            _activeRings.Add(rb);
+            SetRingPositions(ring, startRadius);
+            _activeRings.Add(ring);
         }
 
         private static void SetRingPositions(ActiveRing ring, float radius)
@@ -1661,24 +1659,24 @@ namespace VikingHomage.Spells
         {
             for (int i = _activeRings.Count - 1; i >= 0; i--)
             {
-                ActiveRing rb = _activeRings[i];
-                rb.Elapsed += dt;
-                if (rb.Elapsed >= rb.Duration || rb.Go == null)
+                ActiveRing ring = _activeRings[i];
+                ring.Elapsed += dt;
+                if (ring.Elapsed >= ring.Duration || ring.Go == null)
                 {
-                    if (rb.Go != null) UnityEngine.Object.Destroy(rb.Go);
+                    if (ring.Go != null) UnityEngine.Object.Destroy(ring.Go);
                     _activeRings.RemoveAt(i);
                     continue;
                 }
-                float t = rb.Elapsed / rb.Duration;
+                float t = ring.Elapsed / ring.Duration;
                 // Quadratic ease-out: the ring covers 75% of its growth by half its duration,
                 // while alpha fades linearly to zero.
                 float eased = 1f - (1f - t) * (1f - t);
-                float radius = Mathf.Lerp(rb.StartRadius, rb.EndRadius, eased);
-                SetRingPositions(rb, radius);
-                Color c = rb.BaseColor;
-                c.a = rb.BaseColor.a * (1f - t);
-                rb.Line.startColor = c;
-                rb.Line.endColor = c;
+                float radius = Mathf.Lerp(ring.StartRadius, ring.EndRadius, eased);
+                SetRingPositions(ring, radius);
+                Color c = ring.BaseColor;
+                c.a = ring.BaseColor.a * (1f - t);
+                ring.Line.startColor = c;
+                ring.Line.endColor = c;
             }
         }
 
@@ -1813,8 +1811,8 @@ namespace VikingHomage.Spells
                 _additiveParticleMat.mainTexture = _softParticleTex;
                 // SrcAlpha/One blending makes this material add light instead of covering what is
                 // behind it.
-                _additiveParticleMat.SetInt("_SrcBlend", (int)UnityEngine.Rendering.BlendMode.SrcAlpha);
-                _additiveParticleMat.SetInt("_DstBlend", (int)UnityEngine.Rendering.BlendMode.One);
+                _additiveParticleMat.SetInt("_SrcBlend", (int)BlendMode.SrcAlpha);
+                _additiveParticleMat.SetInt("_DstBlend", (int)BlendMode.One);
             }
             if (_alphaParticleMat == null && spriteShader != null)
             {
